@@ -1,0 +1,9 @@
+using Microsoft.Data.Sqlite;
+using System.Security.Cryptography;
+
+namespace GymControl.Core;
+
+/// <summary>
+/// Outcome of one entry check: allow flag, display text, member and account state.
+/// </summary>
+public sealed record ResultadoAcceso(bool Permitido, string Titulo, string Mensaje, Cliente Cliente, EstadoCuenta Estado);

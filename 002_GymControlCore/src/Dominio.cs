@@ -14,17 +14,6 @@ public enum EstadoLicencia
     RelojAtrasado
 }
 
-public enum EstadoPago
-{
-    AlDia,
-    PorVencer,
-    /// <summary>
-    /// Moroso is a separate state from Inactivo, so a debtor is not the same as an inactive member.
-    /// </summary>
-    Moroso,
-    Inactivo
-}
-
 public enum TipoAviso
 {
     Pago,

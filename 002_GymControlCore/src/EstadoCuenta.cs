@@ -6,7 +6,8 @@ public enum EstadoPago
     AlDia,
     /// No ha pagado el mes actual y aún no vence.
     PorVencer,
-    /// Tiene meses sin pagar ya vencidos.
+    /// Tiene meses sin pagar ya vencidos. Moroso is a separate state from Inactivo, so a debtor is
+    /// not the same as an inactive member.
     Moroso,
     /// Ya no viene / fue desactivado.
     Inactivo,

@@ -192,6 +192,15 @@ public sealed class GymService
         return (Ahora.Date - ultima.Date).TotalDays >= Config.DiasAusencia;
     }
 
+    /// <summary>
+    /// El aviso que le toca a ese socio: al moroso, el de pago; si no, al ausente, el de
+    /// asistencia; si no, el de pago.
+    /// </summary>
+    public TipoAviso ProximoTipoAviso(EstadoCuenta e) =>
+        e.Estado == EstadoPago.Moroso ? TipoAviso.Pago
+        : EstaAusente(e) ? TipoAviso.Asistencia
+        : TipoAviso.Pago;
+
     // ------------------------------------------------------------------
     // Pagos
     // ------------------------------------------------------------------

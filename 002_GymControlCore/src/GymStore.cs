@@ -669,7 +669,7 @@ public sealed class GymStore
                 Id = r.GetInt32(0),
                 ClienteId = r.GetInt32(1),
                 FechaHora = DateTime.ParseExact(r.GetString(2), FechaHoraFmt, Inv),
-                Metodo = Enum.TryParse<MetodoAcceso>(r.GetString(3), out var met) ? met : MetodoAcceso.Ninguno,
+                Metodo = Enum.TryParse<MetodoAcceso>(r.GetString(3), out var met) ? met : MetodoAcceso.Pin,
             };
             lista.Add(new AsistenciaDetalle(asis, r.GetString(4)));
         }

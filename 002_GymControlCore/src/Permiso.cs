@@ -15,5 +15,7 @@ public enum Permiso
     Avisos         = 1 << 4,
     Configuracion  = 1 << 5,
     AnularPagos    = 1 << 6,
-    Todos          = Panel | Clientes | Pagos | Acceso | Avisos | Configuracion | AnularPagos
+    Todos          = Panel | Clientes | Pagos | Acceso | Avisos | Configuracion | AnularPagos,
+    /// <summary>Las pantallas de recepción.</summary>
+    RecepcionBasica = Panel | Clientes | Pagos | Acceso
 }

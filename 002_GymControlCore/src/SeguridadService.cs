@@ -235,8 +235,8 @@ public sealed class SeguridadService
     {
         permisos &= Permiso.Todos;
         if (!permisos.HasFlag(Permiso.Pagos))
-            permisos &= ~Permiso.Caja;
-        if ((permisos & ~Permiso.Caja) == 0)
+            permisos &= ~Permiso.AnularPagos;
+        if ((permisos & ~Permiso.AnularPagos) == 0)
             throw new ArgumentException("Marca al menos una pantalla que pueda ver.");
         return permisos;
     }
@@ -252,14 +252,14 @@ public sealed class SeguridadService
         // The stored last-used day may be at most one day ahead of today before the clock counts
         // as set back. A signed date of the 10th still allows the 9th, while the 8th blocks entry.
         if (vista is { } vistaHasta && hoy < vistaHasta.AddDays(-1))
-            return new InfoLicencia(EstadoLicencia.ReloxRetrasado, null, 0,
+            return new InfoLicencia(EstadoLicencia.RelojAtrasado, null, 0,
                 $"La fecha de la computadora ({hoy.ToString("dd/MM/yyyy", Es)}) está atrasada. " +
                 "Corrígela para seguir usando Pulso.");
 
         var pagos = _store.PagosDeLicencia().Where(FirmaValida).ToList();
         var enLinea = VenceEnLinea();
         if (pagos.Count == 0 && enLinea is null)
-            return new InfoLicencia(EstadoLicencia.SinLicencia, null, 0,
+            return new InfoLicencia(EstadoLicencia.SinActivar, null, 0,
                 "Pulso no está activado. El administrador debe registrar la mensualidad o activar el código de licencia.");
 
         // Max over nullable dates skips nulls, and the check above guarantees at least one is set.

@@ -1,0 +1,21 @@
+using GymControl.Core;
+
+namespace GymControl.Tests;
+
+public class PagosTests
+{
+    [Fact]
+    public void PagarVariosMesesDejaAlSocioAlDia()
+    {
+        using var t = new Entorno();
+        var socio = t.Socio();
+        t.Ahora = t.Ahora.AddMonths(2);
+        Assert.Equal(EstadoPago.Moroso, t.Gym.EstadoDe(socio).Estado);
+
+        var meses = t.Gym.MesesSugeridos(t.Gym.EstadoDe(socio));
+        Assert.Equal([new Periodo(2026, 3), new Periodo(2026, 4), new Periodo(2026, 5)], meses);
+        t.Gym.RegistrarPago(socio.Id, meses, 20m, "", null);
+
+        Assert.Equal(EstadoPago.AlDia, t.Gym.EstadoDe(socio).Estado);
+    }
+}

@@ -92,7 +92,7 @@ public partial class App : Application
 
     private static IEnviadorWhatsApp CrearEnviador(Configuracion c)
     {
-        if (c.ModoWhatsApp != ModoWhatsApp.ApiOficial)
+        if (c.ModoWhatsApp != ModoWhatsApp.ApiCloud)
             return new EnviadorEnlace(AbrirEnlace);
 
         // Only the official API mode reveals the stored token; any other mode opens links and

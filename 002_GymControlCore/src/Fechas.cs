@@ -51,7 +51,7 @@ public static class Fechas
     }
 
     public static string Texto(DateOnly f) => f.ToString("dd/MM/yyyy", Es);
-    public static string Largo(DateOnly f)
+    public static string Largo(this DateOnly f)
     {
         var s = f.ToString("dddd d 'de' MMMM", Es);
         // The Spanish day name comes out in lower case, so only the first letter is capitalised.

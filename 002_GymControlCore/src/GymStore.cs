@@ -734,7 +734,7 @@ public sealed class GymStore
     /// Here, unlike UltimosAvisos, Tipo and Canal use Enum.Parse, so a stored name that no longer
     /// exists in the enum throws.
     /// </summary>
-    public List<(AvisoEnviado Aviso, string NombreCliente)> AvisosRecientes(int limite = 100)
+    public List<(AvisoEnviado Aviso, string Socio)> AvisosRecientes(int limite = 100)
     {
         using var cn = Abrir();
         using var cmd = cn.CreateCommand();

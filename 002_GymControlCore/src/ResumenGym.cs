@@ -13,5 +13,5 @@ public sealed record ResumenGym(
     /// Activos que llevan más de N días sin venir.
     int Ausentes,
     /// Últimos meses, del más viejo al actual, para el sparkline.
-    IReadOnlyList<(Periodo Mes, decimal Monto)> IngresosUltimosMeses,
+    IReadOnlyList<(Periodo Mes, decimal Ingreso)> IngresosUltimosMeses,
     IReadOnlyList<(DateOnly Dia, int Entradas)> EntradasUltimosDias);

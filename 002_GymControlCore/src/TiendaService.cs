@@ -45,7 +45,7 @@ public sealed record CajaDelDia(
     decimal Mensualidades,
     decimal Pases,
     decimal Tienda,
-    IReadOnlyList<(string, decimal)> PorMetodo)
+    IReadOnlyList<(string Metodo, decimal Monto)> PorMetodo)
 {
     public decimal Total => Mensualidades + Pases + Tienda;
 }

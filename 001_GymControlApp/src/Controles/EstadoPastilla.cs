@@ -40,7 +40,7 @@ public sealed class EstadoPastilla : Border
         {
             EstadoPago.AlDia     => ("Al día", "ExitoFondo", "ExitoTexto"),
             EstadoPago.PorVencer => ("Por vencer", "AlertaFondo", "AlertaTexto"),
-            EstadoPago.Debe      => ("Debe", "PeligroFondo", "PeligroTexto"),
+            EstadoPago.Moroso    => ("Debe", "PeligroFondo", "PeligroTexto"),
             _                    => ("Inactivo", "Niebla", "Pizarra"),
         };
         _texto.Text = etiqueta;

@@ -120,7 +120,7 @@ public static class DatosDemo
                 var cuando = dia.ToDateTime(new TimeOnly(r.Next(6, 21), r.Next(0, 60)));
                 // Times later today that have not happened yet are skipped.
                 if (cuando > gym.Ahora) continue;
-                store.RegistrarAsistencia(new Asistencia { ClienteId = cliente.Id, FechaHora = cuando, Metodo = MetodoAcceso.Enrolamiento });
+                store.RegistrarAsistencia(new Asistencia { ClienteId = cliente.Id, FechaHora = cuando, Metodo = MetodoAcceso.Pin });
             }
         }
     }

@@ -76,12 +76,12 @@ namespace GymControl.App.ViewModels
         {
             MetodoAcceso.Cedula => "Escribe tu cédula",
             MetodoAcceso.Huella => "Coloca tu dedo en el lector",
-            MetodoAcceso.Rostro => "Mira a la cámara",
+            MetodoAcceso.Facial => "Mira a la cámara",
             _ => "Escribe tu PIN"
         };
 
         /// <summary>Si la lectura no la hace el teclado, sino un dispositivo aparte.</summary>
-        public bool UsaBiometria => Config.MetodoAcceso is MetodoAcceso.Huella or MetodoAcceso.Rostro;
+        public bool UsaBiometria => Config.MetodoAcceso is MetodoAcceso.Huella or MetodoAcceso.Facial;
         /// <summary>Lo que se anota; mientras se escribe nadie sabe aún si será aprobado o rechazado.</summary>
         public string Entrada
         {
@@ -174,7 +174,7 @@ namespace GymControl.App.ViewModels
                 .Select(a => new FilaEntrada(
                     a.Asistencia.FechaHora.ToString("HH:mm"),
                     a.Cliente,
-                    a.Asistencia.Metodo switch { MetodoAcceso.Cedula => "Cédula", MetodoAcceso.Huella => "Huella", MetodoAcceso.Rostro => "Rostro", _ => "PIN" }))
+                    a.Asistencia.Metodo switch { MetodoAcceso.Cedula => "Cédula", MetodoAcceso.Huella => "Huella", MetodoAcceso.Facial => "Rostro", _ => "PIN" }))
                 .ToList();
             Avisar(nameof(ConteoHoy));
         }

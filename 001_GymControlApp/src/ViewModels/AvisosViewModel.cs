@@ -60,7 +60,7 @@ public sealed class AvisosViewModel : PaginaVm
     /// </summary>
     private List<FilaAviso> Pendientes => Lista.Where(f => f.TieneTelefono && !f.AvisadoReciente).ToList();
     public string TextoTodos => $"Enviar a todos ({Pendientes.Count})";
-    public string Modo => Config.ModoWhatsApp != ModoWhatsApp.EnlaceWhatsApp
+    public string Modo => Config.ModoWhatsApp != ModoWhatsApp.Enlace
         ? "Modo automático: los mensajes salen solos por la API de WhatsApp Business."
         : "Modo enlace: se abre WhatsApp con el mensaje escrito; solo pulsas Enviar en cada chat.";
 
@@ -86,7 +86,7 @@ public sealed class AvisosViewModel : PaginaVm
 
         DateTime? UltimoAviso(int id, TipoAviso t) => avisos.TryGetValue((id, t), out var fecha) ? fecha : null;
 
-        _pagos = estados.Where(e => e.Estado == EstadoPago.Atrasado)
+        _pagos = estados.Where(e => e.Estado == EstadoPago.Moroso)
             .OrderByDescending(e => e.MontoAdeudado).ThenBy(e => e.Cliente.Nombre)
             .Select(e => new FilaAviso(e, TipoAviso.Pago, Config, ahora, UltimoAviso(e.Cliente.Id, TipoAviso.Pago))).ToList();
         // Members who never came sort as DateTime.MinValue, so they go first, ahead of the oldest
@@ -95,7 +95,7 @@ public sealed class AvisosViewModel : PaginaVm
             .Select(e => new FilaAviso(e, TipoAviso.Asistencia, Config, ahora, UltimoAviso(e.Cliente.Id, TipoAviso.Asistencia))).ToList();
 
         Historial = Gym.Store.AvisosRecientes(200).Select(h => new FilaHistorial(h.Aviso.FechaHora.ToString("dd/MM HH:mm"),
-            h.Socio, h.Aviso.Tipo == TipoAviso.Pago ? "Pago" : "Asistencia", h.Aviso.Canal == ModoWhatsApp.EnlaceWhatsApp ? "Enlace" : "API",
+            h.Socio, h.Aviso.Tipo == TipoAviso.Pago ? "Pago" : "Asistencia", h.Aviso.Canal == ModoWhatsApp.Enlace ? "Enlace" : "API",
             h.Aviso.Detalle ?? "", h.Aviso.Exito, h.Aviso.Mensaje)).ToList();
 
         // Reloading rebuilds the rows, so a pending queue would point at stale rows and is
@@ -125,7 +125,7 @@ public sealed class AvisosViewModel : PaginaVm
         var lista = Pendientes;
         if (lista.Count == 0) return;
 
-        if (Config.ModoWhatsApp == ModoWhatsApp.EnlaceWhatsApp)
+        if (Config.ModoWhatsApp == ModoWhatsApp.Enlace)
         {
             // Link mode cannot send by itself; each chat needs the user to press Send, so the rows
             // are queued and opened one per command.
@@ -146,7 +146,7 @@ public sealed class AvisosViewModel : PaginaVm
         }
         Progreso = mal == 0 ? $"{ok} mensajes enviados." : $"{ok} enviados, {mal} con error. Último error: {ultimoError}";
         Historial = Gym.Store.AvisosRecientes(200).Select(h => new FilaHistorial(h.Aviso.FechaHora.ToString("dd/MM HH:mm"), h.Socio,
-            h.Aviso.Tipo == TipoAviso.Pago ? "Pago" : "Asistencia", h.Aviso.Canal == ModoWhatsApp.EnlaceWhatsApp ? "Enlace" : "API",
+            h.Aviso.Tipo == TipoAviso.Pago ? "Pago" : "Asistencia", h.Aviso.Canal == ModoWhatsApp.Enlace ? "Enlace" : "API",
             h.Aviso.Detalle ?? "", h.Aviso.Exito, h.Aviso.Mensaje)).ToList();
     }
 

@@ -46,10 +46,8 @@ public sealed class ClientesViewModel : PaginaVm
         {
             if (_cliente is not { Id: > 0 }) return;
             var e = Gym.EstadoDe(_cliente);
-            // Only overdue clients get the past-due notice; every other state, including inactive,
-            // gets the upcoming-payment one.
-            var tipo = e.Estado == EstadoPago.Moroso ? TipoAviso.CobroVenido : TipoAviso.CobroProximo;
-            var r = await S.Avisos().EnviarAsync(e, tipo);
+            // The client sheet sends the one payment notice, whatever the client's state.
+            var r = await S.Avisos().EnviarAsync(e, TipoAviso.Pago);
             if (!r.Exito) Dialogo.Error(r.Detalle);
         }, _ => _cliente is { Id: > 0 });
 
@@ -123,7 +121,7 @@ public sealed class ClientesViewModel : PaginaVm
 
     public bool UsaAcceso => Config.UsarControlAcceso;
     public bool UsaPin => UsaAcceso && Config.MetodoAcceso != MetodoAcceso.Cedula;
-    public bool UsaBiometria => UsaAcceso && Config.MetodoAcceso is MetodoAcceso.Huella or MetodoAcceso.Automatico;
+    public bool UsaBiometria => UsaAcceso && Config.MetodoAcceso is MetodoAcceso.Huella or MetodoAcceso.Facial;
 
     private bool _mostrarMas;
     public bool MostrarMas { get => _mostrarMas; set { if (Set(ref _mostrarMas, value)) Avisar(nameof(TextoMas)); } }

@@ -18,7 +18,7 @@ public sealed class ConfiguracionViewModel : PaginaVm
     private static readonly EstadoCuenta Ejemplo = new(
         new Cliente { Nombre = "María", Apellido = "González", FechaInscripcion = new DateOnly(2026, 1, 10) },
         EstadoPago.Moroso, [new(2026, 10), new(2026, 11)], 40, new Periodo(2026, 9),
-        DateTime.Today.AddDays(-9));
+        DateTime.Today.AddDays(-9), null);
 
     private Configuracion _c = new();
     private string _cuota = "", _diaCorte = "", _diasAusencia = "", _largoPin = "", _guardado = "";
@@ -94,7 +94,7 @@ public sealed class ConfiguracionViewModel : PaginaVm
     public bool BloquearMorosos { get => _c.BloquearMorosos; set { _c.BloquearMorosos = value; Cambio(); } }
     public string CodigoPais { get => _c.CodigoPais; set { _c.CodigoPais = value; Cambio(); } }
     public ModoWhatsApp ModoWhatsApp { get => _c.ModoWhatsApp; set { _c.ModoWhatsApp = value; Cambio(); Avisar(nameof(EsApi)); } }
-    public bool EsApi => _c.ModoWhatsApp == ModoWhatsApp.Api;
+    public bool EsApi => _c.ModoWhatsApp == ModoWhatsApp.ApiCloud;
     public string PhoneNumberId { get => _c.WhatsAppPhoneNumberId; set { _c.WhatsAppPhoneNumberId = value; Cambio(); } }
     public string PlantillaPago { get => _c.WhatsAppPlantillaPago; set { _c.WhatsAppPlantillaPago = value; Cambio(); } }
     public string PlantillaAsistencia { get => _c.WhatsAppPlantillaAsistencia; set { _c.WhatsAppPlantillaAsistencia = value; Cambio(); } }

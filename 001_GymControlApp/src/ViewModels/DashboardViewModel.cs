@@ -281,7 +281,7 @@ public sealed class DashboardViewModel : PaginaVm
 
         // Los pendientes del panel: los que deben, de mayor a menor deuda,
         // seis como mucho.
-        Pendientes = Gym.EstadosDeCuenta(false).Where(e => e.Estado == EstadoPago.Vencido)
+        Pendientes = Gym.EstadosDeCuenta(false).Where(e => e.Estado == EstadoPago.Moroso)
             .OrderByDescending(e => e.MontoAdeudado).ThenBy(e => e.Cliente.Nombre)
             .Take(6)
             .Select(e =>

@@ -24,7 +24,7 @@ public sealed class FilaCliente
 
     public string Detalle => Estado.Estado switch
     {
-        EstadoPago.Vencido    => $"Debe {Estado.MesesTexto}",
+        EstadoPago.Moroso    => $"Debe {Estado.MesesTexto}",
         EstadoPago.PorVencer  => $"Vence el {Estado.ProximoVencimiento:dd/MM}",
         EstadoPago.AlDia when Estado.UltimoMesPagado is { } u =>
                                  $"Pagado hasta {u.NombreCorto} {u.Anio}",
@@ -62,7 +62,7 @@ public sealed class FilaAviso : Observable
         // A phone counts only if it normalizes for WhatsApp with the configured country code.
         // Telefono relies on this when it uses the null-forgiving operator.
         TieneTelefono = TelefonoWhatsApp.Normalizar(e.Cliente.Telefono, c.CodigoPais) is not null;
-        Detalle = tipo == TipoAviso.Vencidos
+        Detalle = tipo == TipoAviso.Pago
             ? $"Debe {e.MesesTexto} · {c.Moneda}{Numero.Monto(e.MontoAdeudado)}"
             : e.DiasSinVenir(ahora) is { } d ? $"{d} días sin venir" : "Nunca ha venido desde que se inscribió";
 

@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Media;
 using GymControl.App.Infra;
-using GymControl.App.Views;
+using System.Net.Http;
 using GymControl.Core;
 
 namespace GymControl.App.ViewModels;
@@ -72,25 +72,25 @@ public sealed class LicenciaViewModel : PaginaVm
     /// </summary>
     public string EstadoTexto => info?.Estado switch
     {
-        EstadoLicencia.AlDia => "Al día",
+        EstadoLicencia.Vigente => "Al día",
         EstadoLicencia.PorVencer => "Por vencer",
         EstadoLicencia.Vencida => "Vencida",        
-        EstadoLicencia.CasiVencida => "En días de gracia",
+        EstadoLicencia.Gracia => "En días de gracia",
         EstadoLicencia.RelojAtrasado => "Reloj atrasado",
         _ => "Sin activar",
     };
     
     public string EstadoFondo => info?.Estado switch
     {
-        EstadoLicencia.AlDia => "ExitoFondo",
-        EstadoLicencia.PorVencer or EstadoLicencia.CasiVencida => "AlertaFondo",
+        EstadoLicencia.Vigente => "ExitoFondo",
+        EstadoLicencia.PorVencer or EstadoLicencia.Gracia => "AlertaFondo",
         _ => "PeligroFondo",
     };
     
     public string EstadoTinta => info?.Estado switch
     {
-        EstadoLicencia.AlDia => "ExitoTexto",
-        EstadoLicencia.PorVencer or EstadoLicencia.CasiVencida => "AlertaTexto",
+        EstadoLicencia.Vigente => "ExitoTexto",
+        EstadoLicencia.PorVencer or EstadoLicencia.Gracia => "AlertaTexto",
         _ => "PeligroTexto",
     };
     

@@ -95,7 +95,7 @@ public sealed class MembresiasViewModel : PaginaVm
     /// </summary>
     private TipoPase TipoElegido => Array.IndexOf(TiposDePase, _tipo) switch
     {
-        1 => TipoPase.Semanal, 2 => TipoPase.Quincena, _ => TipoPase.Diario
+        1 => TipoPase.Semana, 2 => TipoPase.Quincena, _ => TipoPase.Dia
     };
     public string Metodo { get => _metodo; set => Set(ref _metodo, value ?? PagosViewModel.MetodosPago[0]); }
     public string MontoPase { get => _montoPase; set => Set(ref _montoPase, value); }
@@ -167,7 +167,7 @@ public sealed class MembresiasViewModel : PaginaVm
             EstadoSocio = congelacion is not null ? $"Membresía congelada hasta el {congelacion.Hasta:dd/MM/yyyy}."
                 : vigente is not null
                 ? $"{ReglasDeMembresia.Nombre(vigente.Tipo)} vigente hasta el {vigente.Hasta:dd/MM/yyyy}."
-                : fila.EstadoPago == EstadoPago.SinMembresia
+                : fila.EstadoPago == EstadoPago.Inactivo
                 ? "Sin membresía activa ni pase: véndele un pase para que entre."
                 : fila.Detalle + ".";
         }

@@ -3,23 +3,6 @@ using GymControl.Core;
 
 namespace GymControl.App.ViewModels;
 
-/// <summary>Estado visible de un mes en el selector de pagos.</summary>
-public enum EstadoMes
-{
-    /// <summary>Vencido y sin pagar.</summary>
-    Pendiente = 1,
-    /// <summary>Mes en curso.</summary>
-    Actual,
-    /// <summary>Mes que aún no llega.</summary>
-    Proximo,
-    /// <summary>
-    /// Imported months cannot be selected, like frozen ones.
-    /// </summary>
-    Importado,
-    /// <summary>Mes congelado, sin cobro.</summary>
-    Congelado
-}
-
 /// <summary>
 /// Un mes del selector con un checkbox adentro.
 /// </summary>
@@ -42,8 +25,8 @@ public sealed class MesCasilla : Observable
     /// <summary>Texto adentro de la casilla.</summary>
     public string Detalle { get; }
 
-    /// <summary>Solo los meses pendientes, el actual y los próximos pueden marcarse.</summary>
-    public bool SePuedeElegir => Estado is EstadoMes.Pendiente or EstadoMes.Actual or EstadoMes.Proximo;
+    /// <summary>Solo los meses vencidos, el pendiente y los futuros pueden marcarse.</summary>
+    public bool SePuedeElegir => Estado is EstadoMes.Vencido or EstadoMes.Pendiente or EstadoMes.Futuro;
 
     /// <summary>El monto total se recalcula cuando cambian las marcas.</summary>
     public bool Seleccionado

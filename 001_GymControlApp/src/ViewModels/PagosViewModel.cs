@@ -207,7 +207,7 @@ public sealed class PagosViewModel : PaginaVm
             sub = sub.Where(f => f.Nombre.Contains(q, StringComparison.CurrentCultureIgnoreCase)
                               || (qCed.Length > 0 && f.Cliente.Cedula.Contains(qCed, StringComparison.OrdinalIgnoreCase)));
         else
-            sub = sub.OrderBy(f => f.EstadoPago switch { EstadoPago.Vencido => 0, EstadoPago.PorVencer => 1, _ => 2 })
+            sub = sub.OrderBy(f => f.EstadoPago switch { EstadoPago.Moroso => 0, EstadoPago.PorVencer => 1, _ => 2 })
                      .ThenBy(f => f.Nombre);
         Resultados = [.. sub.Take(200)];
     }

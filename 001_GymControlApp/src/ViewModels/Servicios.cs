@@ -85,18 +85,18 @@ public abstract class PaginaVm : GymControl.App.Infra.Observable
     /// <summary>Se llama al salir de esta página.</summary>
     public virtual void Salir() { }
     
-    public bool PuedeClientes => S.Shell.Puede(Permiso.VerClientes);
+    public bool PuedeClientes => S.Shell.Puede(Permiso.Clientes);
 
-    public bool PuedePagos => S.Shell.Puede(Permiso.VerPagos);
+    public bool PuedePagos => S.Shell.Puede(Permiso.Pagos);
 
     /// <summary>Permiso de uso. El control en sí sigue apagado por
     /// configuración (<see cref="Configuracion.UsarControlAcceso"/>), que
     /// es la que decide si hay control de entrada de todo.</summary>
-    public bool PuedeAcceso => S.Shell.Puede(Permiso.ControlarAcceso) && Config.UsarControlAcceso;
+    public bool PuedeAcceso => S.Shell.Puede(Permiso.Acceso) && Config.UsarControlAcceso;
 
-    public bool PuedeAvisos => S.Shell.Puede(Permiso.VerAvisos);
+    public bool PuedeAvisos => S.Shell.Puede(Permiso.Avisos);
 
-    public bool PuedeConfiguracion => S.Shell.Puede(Permiso.VerConfiguracion);
+    public bool PuedeConfiguracion => S.Shell.Puede(Permiso.Configuracion);
 
     public bool PuedeAnular => S.Shell.Puede(Permiso.AnularPagos);
 

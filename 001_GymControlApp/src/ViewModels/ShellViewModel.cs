@@ -85,8 +85,8 @@ public sealed class ShellViewModel : Observable
 
     /// <summary>Aviso de licencia para la barra superior: vacío si todo está en regla.</summary>
     public string AvisoLicencia => _licencia is { HayAviso: true } l ? l.Mensaje : "";
-    public bool LicenciaUrgente => _licencia?.Estado is EstadoLicencia.SinLicencia or EstadoLicencia.Vencida
-        or EstadoLicencia.GraciaComprimida or EstadoLicencia.Saltada;
+    public bool LicenciaUrgente => _licencia?.Estado is EstadoLicencia.SinActivar or EstadoLicencia.Vencida
+        or EstadoLicencia.Gracia or EstadoLicencia.RelojAtrasado;
 
     /// <summary>Arma la app ya con la sesión: menú de sus permisos y primera página.</summary>
     public void Iniciar(Sesion sesion)
@@ -148,19 +148,19 @@ public sealed class ShellViewModel : Observable
         // The order here is the menu order, and the first entry becomes the landing page in
         // Iniciar.
         var paginas = new List<PaginaVm>();
-        if (Puede(Permiso.VerPanel))        paginas.Add(Panel);
-        if (Puede(Permiso.VerClientes))     paginas.Add(Clientes);
-        if (Puede(Permiso.VerPagos))        paginas.Add(Pagos);
+        if (Puede(Permiso.Panel))        paginas.Add(Panel);
+        if (Puede(Permiso.Clientes))     paginas.Add(Clientes);
+        if (Puede(Permiso.Pagos))        paginas.Add(Pagos);
         // Memberships and classes are gated by VerClientes, and the store by VerPagos; they have
         // no permissions of their own.
-        if (Puede(Permiso.VerClientes))     paginas.Add(Membresias);
-        if (Puede(Permiso.VerPagos))        paginas.Add(Tienda);
-        if (Puede(Permiso.VerClientes))     paginas.Add(Clases);
+        if (Puede(Permiso.Clientes))     paginas.Add(Membresias);
+        if (Puede(Permiso.Pagos))        paginas.Add(Tienda);
+        if (Puede(Permiso.Clientes))     paginas.Add(Clases);
         // Needs both the permission and the gym setting, so turning off access control hides this
         // page even for users allowed to use it.
         if (PuedeAcceso)                    paginas.Add(Acceso);
-        if (Puede(Permiso.EnviarMensajes))  paginas.Add(Avisos);
-        if (Puede(Permiso.Configurar))      paginas.Add(Configuracion);
+        if (Puede(Permiso.Avisos))  paginas.Add(Avisos);
+        if (Puede(Permiso.Configuracion))      paginas.Add(Configuracion);
         if (EsSuper)                        paginas.Add(Usuarios);
         if (EsSuper)                        paginas.Add(Licencia);
 

@@ -181,7 +181,7 @@ public sealed class TiendaViewModel : PaginaVm
         var seleccionado = _producto?.P.Id;
         // Inactive products are loaded too, so they can still be edited. A stock of zero marks the
         // row as sold out.
-        Productos = Gym.Store.ProductosTienda(soloActivos: false)
+        Productos = Gym.Store.ProductosTienda(incluirInactivos: true)
             .Select(p => new FilaProducto(p, p.Nombre, Moneda + Numero.Monto(p.Precio),
                 p.Existencia is { } e ? (e == 0 ? "Agotado" : $"Quedan {e}") : "Sin control de existencia",
                 p.Existencia == 0))

@@ -23,7 +23,7 @@ public sealed class UsuariosViewModel : PaginaVm
     private string nombre = "";
     private string guardado = "";
     private bool activo = true;
-    private Permiso permisos = Permiso.VerPanel;
+    private Permiso permisos = Permiso.Panel;
 
     public string Clave { get; set; } = "";
 
@@ -35,9 +35,9 @@ public sealed class UsuariosViewModel : PaginaVm
         // Marca de una vez las casillas de un puesto.
         Plantilla = new Comando(p => Permisos = (p as string) switch
         {
-            "panel" => Permiso.VerPanel,
+            "panel" => Permiso.Panel,
             "recepcion" => Permiso.RecepcionBasica,
-            _ => Permiso.Todo,
+            _ => Permiso.Todos,
         });
     }
 
@@ -148,17 +148,17 @@ public sealed class UsuariosViewModel : PaginaVm
 
     private void Poner(Permiso p, bool si) => Permisos = si ? permisos | p : permisos & ~p;
 
-    public bool VePanel { get => Tiene(Permiso.VerPanel); set => Poner(Permiso.VerPanel, value); }
+    public bool VePanel { get => Tiene(Permiso.Panel); set => Poner(Permiso.Panel, value); }
 
-    public bool VeClientes { get => Tiene(Permiso.VerClientes); set => Poner(Permiso.VerClientes, value); }
+    public bool VeClientes { get => Tiene(Permiso.Clientes); set => Poner(Permiso.Clientes, value); }
 
     /// <remarks>Quitar los pagos quita también el permiso de anular.</remarks>
     public bool VePagos
     {
-        get => Tiene(Permiso.VerPagos);
+        get => Tiene(Permiso.Pagos);
         // Unticking passes VerPagos | AnularPagos to Poner, so losing payments also drops
         // cancelling; ticking adds only VerPagos and leaves any existing cancel right as it was.
-        set => Poner(value ? Permiso.VerPagos : Permiso.VerPagos | Permiso.AnularPagos, value);
+        set => Poner(value ? Permiso.Pagos : Permiso.Pagos | Permiso.AnularPagos, value);
     }
 
     /// <remarks>Para poder anular hace falta poder ver los pagos.</remarks>
@@ -167,27 +167,27 @@ public sealed class UsuariosViewModel : PaginaVm
         get => Tiene(Permiso.AnularPagos);
         // Ticking cancel also sets VerPagos, so AnularPagos is never held without VerPagos from
         // this form; unticking clears only AnularPagos.
-        set => Poner(value ? Permiso.VerPagos | Permiso.AnularPagos : Permiso.AnularPagos, value);
+        set => Poner(value ? Permiso.Pagos | Permiso.AnularPagos : Permiso.AnularPagos, value);
     }
 
-    public bool VeAcceso { get => Tiene(Permiso.ControlarAcceso); set => Poner(Permiso.ControlarAcceso, value); }
+    public bool VeAcceso { get => Tiene(Permiso.Acceso); set => Poner(Permiso.Acceso, value); }
 
-    public bool VeAvisos { get => Tiene(Permiso.VerAvisos); set => Poner(Permiso.VerAvisos, value); }
+    public bool VeAvisos { get => Tiene(Permiso.Avisos); set => Poner(Permiso.Avisos, value); }
 
-    public bool VeConfiguracion { get => Tiene(Permiso.VerConfiguracion); set => Poner(Permiso.VerConfiguracion, value); }
+    public bool VeConfiguracion { get => Tiene(Permiso.Configuracion); set => Poner(Permiso.Configuracion, value); }
 
     /// <summary>Qué puede hacer, para la lista.</summary>
     public static string Describir(Permiso p)
     {
-        if ((p & Permiso.Todo) == Permiso.Todo)
+        if ((p & Permiso.Todos) == Permiso.Todos)
             return "Todo";
         var partes = new List<string>();
-        if (p.HasFlag(Permiso.VerPanel)) partes.Add("Panel");
-        if (p.HasFlag(Permiso.VerClientes)) partes.Add("Clientes");
-        if (p.HasFlag(Permiso.VerPagos)) partes.Add(p.HasFlag(Permiso.AnularPagos) ? "Pagos (puede anular)" : "Pagos");
-        if (p.HasFlag(Permiso.ControlarAcceso)) partes.Add("Acceso");
-        if (p.HasFlag(Permiso.VerAvisos)) partes.Add("Avisos");
-        if (p.HasFlag(Permiso.VerConfiguracion)) partes.Add("Configuración");
+        if (p.HasFlag(Permiso.Panel)) partes.Add("Panel");
+        if (p.HasFlag(Permiso.Clientes)) partes.Add("Clientes");
+        if (p.HasFlag(Permiso.Pagos)) partes.Add(p.HasFlag(Permiso.AnularPagos) ? "Pagos (puede anular)" : "Pagos");
+        if (p.HasFlag(Permiso.Acceso)) partes.Add("Acceso");
+        if (p.HasFlag(Permiso.Avisos)) partes.Add("Avisos");
+        if (p.HasFlag(Permiso.Configuracion)) partes.Add("Configuración");
         // An empty set, including Permiso with value zero, shows "Nada" rather than an empty
         // string.
         return partes.Count == 0 ? "Nada" : string.Join(", ", partes);
@@ -226,7 +226,7 @@ public sealed class UsuariosViewModel : PaginaVm
         NombreUsuario = u?.NombreUsuario ?? "";
         Nombre = u?.Nombre ?? "";
         Activo = u?.Activo ?? true;
-        Permisos = u?.Permisos ?? Permiso.VerPanel;
+        Permisos = u?.Permisos ?? Permiso.Panel;
         // La clave nunca vuelve a la pantalla.
         Clave = "";
         LimpiarClave?.Invoke();

@@ -8,7 +8,7 @@ public sealed class Cliente
     public string Apellido { get; set; } = "";
     /// <summary>Guardada normalizada: «V-12.345.678» queda «12345678».</summary>
     public string Cedula { get; set; } = "";
-    public string? Telefono { get; set; }
+    public string Telefono { get; set; } = "";
     /// <summary>Null cuando no tiene PIN.</summary>
     public string? Pin { get; set; }
     public DateOnly FechaInscripcion { get; set; }

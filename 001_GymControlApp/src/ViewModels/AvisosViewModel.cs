@@ -39,7 +39,7 @@ public sealed class AvisosViewModel : PaginaVm
     public Comando CancelarCola { get; }
     public Comando IrConfiguracion { get; }
 
-    public PestanaAvisos Pestana { get => _pestana; set { if (!Set(ref _pestana, value)) return; Seleccionada = Lista.FirstOrDefault(); Avisar(nameof(Lista)); Avisar(nameof(EsHistorial)); Avisar(nameof(TextoTodos)); Avisar(nameof(ListaVacia)); } }
+    public PestanaAvisos Pestana { get => _pestana; set { if (!Set(ref _pestana, value)) return; Seleccionada = Lista.FirstOrDefault(); Avisar(nameof(Lista)); Avisar(nameof(EsHistorial)); Avisar(nameof(TextoTodos)); Avisar(nameof(ListaVacia)); Avisar(nameof(TextoVacio)); } }
     public List<FilaAviso> Lista => Pestana == PestanaAvisos.Ausentes ? _ausentes : Pestana == PestanaAvisos.Pagos ? _pagos : [];
     public List<FilaHistorial> Historial { get => _historial; private set => Set(ref _historial, value); }
     public bool EsHistorial => Pestana == PestanaAvisos.Historial;

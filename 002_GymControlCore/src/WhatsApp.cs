@@ -54,7 +54,7 @@ public static class PlantillaMensaje
     public static string[] ParametrosMeta(TipoAviso tipo, EstadoCuenta e, Configuracion c, DateTime ahora)
         => tipo == TipoAviso.Pago
             ? [e.Cliente.Nombre, c.NombreGym, c.Moneda + e.MontoAdeudado.ToString("N2", Es)]
-            : [e.Cliente.Nombre, c.NombreGym, e.DiasSinVenir(ahora).GetValueOrDefault().ToString(Es)];
+            : [e.Cliente.Nombre, c.NombreGym, (e.DiasSinVenir(ahora) ?? (int)(ahora.Date - e.Cliente.FechaInscripcion.ToDateTime(TimeOnly.MinValue)).TotalDays).ToString(Es)];
 }
 
 public sealed record ResultadoEnvio(bool Exito, string Detalle);

@@ -7,6 +7,7 @@ namespace GymControl.Tests;
 public sealed class Entorno : IDisposable
 {
     public const string ClaveSuper = "clave-del-super";
+    public const string ClaveEmpleado = "clave-123";
 
     public DateTime Ahora { get; set; } = new(2026, 3, 10, 9, 0, 0);
     public string Carpeta { get; } = Path.Combine(Path.GetTempPath(), "gymcontrol-" + Guid.NewGuid().ToString("N"));
@@ -24,7 +25,7 @@ public sealed class Entorno : IDisposable
         Super = Seguridad.Entrar(SeguridadService.UsuarioSuper, ClaveSuper).Sesion!;
     }
 
-    public Cliente Socio(string nombre = "Ana", string cedula = "12345678", string? telefono = "0414-1234567")
+    public Cliente Socio(string nombre = "Ana", string cedula = "12345678", string telefono = "0414-1234567")
     {
         var c = Gym.NuevoCliente();
         c.Nombre = nombre;
@@ -32,6 +33,21 @@ public sealed class Entorno : IDisposable
         c.Cedula = cedula;
         c.Telefono = telefono;
         return Gym.GuardarCliente(c);
+    }
+
+    /// <summary>Paga un mes de licencia, crea al empleado «rosa» y entra con él.</summary>
+    public Sesion Empleado(Permiso permisos = Permiso.RecepcionBasica)
+    {
+        Seguridad.RegistrarPagoLicencia(Super, 1, 10m, null);
+        Seguridad.CrearUsuario(Super, "rosa", "Rosa", ClaveEmpleado, permisos);
+        return Seguridad.Entrar("rosa", ClaveEmpleado).Sesion!;
+    }
+
+    public void Configurar(Action<Configuracion> cambio)
+    {
+        var c = Gym.Config;
+        cambio(c);
+        Gym.GuardarConfiguracion(c);
     }
 
     public void Dispose()

@@ -101,8 +101,8 @@ public sealed class GraficoLinea : FrameworkElement
         {
             var tx = Texto(etiquetas[i], 12, Gris, dpi);
             // The clamp keeps the first and last labels from running past the edges of the
-            // control.
-            double x = Math.Clamp(puntos[i].X - tx.Width / 2, izq - 8, ActualWidth - tx.Width);
+            // control; when the control is too narrow for both, the left edge wins.
+            double x = Math.Clamp(puntos[i].X - tx.Width / 2, izq - 8, Math.Max(izq - 8, ActualWidth - tx.Width));
             dc.DrawText(tx, new Point(x, abajo + 10));
         }
     }

@@ -9,14 +9,17 @@ public static class Dialogo
     /// When there is no main window the owner is null and the box has no owner.
     /// </summary>
     public static void Error(string mensaje)
-        => MessageBox.Show(Application.Current?.MainWindow, mensaje, "Pulso",
-            MessageBoxButton.OK, MessageBoxImage.Warning);
+        => Mostrar(mensaje, MessageBoxButton.OK, MessageBoxImage.Warning);
 
     public static void Info(string mensaje)
-        => MessageBox.Show(Application.Current?.MainWindow, mensaje, "Pulso",
-            MessageBoxButton.OK, MessageBoxImage.Information);
+        => Mostrar(mensaje, MessageBoxButton.OK, MessageBoxImage.Information);
 
     public static bool Confirmar(string mensaje)
-        => MessageBox.Show(Application.Current?.MainWindow, mensaje, "Pulso",
-            MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
+        => Mostrar(mensaje, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
+
+    // The owner overload refuses a null window, so without a main window the ownerless one is used.
+    private static MessageBoxResult Mostrar(string mensaje, MessageBoxButton botones, MessageBoxImage icono)
+        => Application.Current?.MainWindow is { } dueno
+            ? MessageBox.Show(dueno, mensaje, "Pulso", botones, icono)
+            : MessageBox.Show(mensaje, "Pulso", botones, icono);
 }

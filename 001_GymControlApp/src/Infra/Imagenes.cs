@@ -36,7 +36,7 @@ public static class Imagenes
             img.Freeze();
             return img;
         }
-        catch (Exception ex) when (ex is NotSupportedException or IOException or InvalidOperationException or ArgumentException)
+        catch (Exception ex) when (ex is NotSupportedException or FormatException or IOException or InvalidOperationException or ArgumentException)
         {
             return null;
         }

@@ -157,8 +157,8 @@ public sealed class AvisosViewModel : PaginaVm
         Progreso = "Abriendo el chat de " + f.Nombre + ": revisa el mensaje y pulsa Enviar en WhatsApp.";
         await EnviarUno(f, mostrarError: true);
         // After the last chat the queue is cleared so EnCola turns false and the next button
-        // disappears.
-        if (_cola.Count == 0) { _cola = null; Progreso = $"Listo: se abrieron los {_colaTotal} chats."; }
+        // disappears. A queue cancelled or discarded during the send is already null.
+        if (_cola is { Count: 0 }) { _cola = null; Progreso = $"Listo: se abrieron los {_colaTotal} chats."; }
         Avisar(nameof(EnCola)); Avisar(nameof(TextoSiguiente));
     }
 }

@@ -213,9 +213,10 @@ public sealed class ClientesViewModel : PaginaVm
     private void Editar(EstadoCuenta e)
     {
         // The client is reloaded from the store instead of using the row's copy, so the form edits
-        // current data. If it was deleted in the meantime, the form keeps its previous contents.
-        _cliente = Gym.Store.ObtenerCliente(e.Cliente.Id);
-        if (_cliente is null) return;
+        // current data. If it was deleted in the meantime, the form keeps its previous contents
+        // and the client they belong to, so Guardar still saves them.
+        if (Gym.Store.ObtenerCliente(e.Cliente.Id) is not { } cliente) return;
+        _cliente = cliente;
         LlenarFormulario(new FilaCliente(Gym.EstadoDe(_cliente), Gym.Ahora));
     }
 

@@ -83,7 +83,7 @@ public sealed class ConfiguracionViewModel : PaginaVm
     public bool HayLogo => _logo is not null;
     public bool UsarControlAcceso { get => _c.UsarControlAcceso; set { _c.UsarControlAcceso = value; Cambio(); } }
     public string Moneda { get => _c.Moneda; set { _c.Moneda = value; Cambio(); } }
-    public string Cuota { get => _cuota; set { _cuota = value; Cambio(); } }
+    public string Cuota { get => _cuota; set { _cuota = value; Cambio(); Avisar(nameof(VistaPago)); } }
     public string DiaCorte { get => _diaCorte; set { _diaCorte = value; Cambio(); } }
     public string PrecioPaseDia { get => _paseDia; set { _paseDia = value; Cambio(); } }
     public string PrecioPaseSemana { get => _paseSemana; set { _paseSemana = value; Cambio(); } }

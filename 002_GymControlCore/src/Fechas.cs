@@ -25,12 +25,10 @@ public static class Fechas
             return true;
 
         // "14/06" sin año: el del año en curso.
-        if (DateOnly.TryParseExact(t, "d/M", Es, DateTimeStyles.None, out var sinAnio))
-        {
-            // A missing year is taken from the supplied date, never from the system clock.
-            fecha = new DateOnly(hoy.Year, sinAnio.Month, sinAnio.Day);
+        // A missing year is taken from the supplied date, never from the system clock, before the
+        // day is checked: 29/02 is valid only in a leap year.
+        if (DateOnly.TryParseExact(t + "/" + hoy.Year.ToString(CultureInfo.InvariantCulture), "d/M/yyyy", Es, DateTimeStyles.None, out fecha))
             return true;
-        }
 
         return false;
     }

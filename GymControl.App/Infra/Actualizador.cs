@@ -14,7 +14,7 @@ namespace GymControl.App.Infra;
 /// se abra Pulso ya estrena versión.
 ///
 /// Publicar una versión nueva:
-///     dotnet publish src/GymControl.App -r win-x64 -p:PublishReadyToRun=true -c Release -o publish
+///     dotnet publish GymControl.App -r win-x64 -p:PublishReadyToRun=true -c Release -o publish
 ///     vpk pack -u Pulso -v 1.2.0 -p publish -e Pulso.exe --packTitle Pulso -o releases
 ///     subir el contenido de «releases» a la dirección del feed.
 ///

@@ -10,11 +10,11 @@ namespace GymControl.Core;
 /// </summary>
 public sealed class GymService
 {
+    private readonly GymStore store;
     /// <summary>
     /// Every date and time here is read through this clock, so the rules in this service can be run
     /// against any chosen day.
     /// </summary>
-    private readonly GymStore store;
     private readonly Func<DateTime> reloj;
 
     public GymService(GymStore store, Func<DateTime> reloj)
@@ -231,7 +231,7 @@ public sealed class GymService
                 Periodo    = m,
                 Monto      = montoPorMes,
                 Fecha      = ahora,
-                Metodo     = string.IsNullOrWhiteSpace(metodo) ? "Efectivo" : metodo.Trim(),
+                Metodo     = string.IsNullOrWhiteSpace(metodo) ? MetodosDePago.Efectivo : metodo.Trim(),
                 Referencia = string.IsNullOrWhiteSpace(referencia) ? null : referencia.Trim(),
             })
             .ToList();
@@ -251,9 +251,8 @@ public sealed class GymService
             return new List<Periodo>(e.MesesVencidos);
 
         // Sin deuda: el mes del próximo vencimiento o, si no lo hay, el mes en curso.
-        var proximo = e.ProximoVencimiento;
         // Uses the current month when there is no next due date.
-        return new List<Periodo> { Periodo.De(proximo ?? Hoy) };
+        return new List<Periodo> { Periodo.De(e.ProximoVencimiento ?? Hoy) };
     }
 
     // ------------------------------------------------------------------
@@ -429,7 +428,7 @@ public sealed class GymService
             Desde     = desde,
             Hasta     = desde.AddDays(ReglasDeMembresia.Dias(tipo) - 1),
             Monto     = precio,
-            Metodo    = string.IsNullOrWhiteSpace(metodo) ? "Efectivo" : metodo.Trim(),
+            Metodo    = string.IsNullOrWhiteSpace(metodo) ? MetodosDePago.Efectivo : metodo.Trim(),
             Fecha     = Ahora,
         });
     }
@@ -511,7 +510,7 @@ public sealed class GymService
             Producto       = producto!.Nombre,
             Cantidad       = cantidad,
             PrecioUnitario = producto.Precio,
-            Metodo         = string.IsNullOrWhiteSpace(metodo) ? "Efectivo" : metodo.Trim(),
+            Metodo         = string.IsNullOrWhiteSpace(metodo) ? MetodosDePago.Efectivo : metodo.Trim(),
             Fecha          = Ahora,
             ClienteId      = clienteId,
         });

@@ -1,6 +1,3 @@
-using Microsoft.Data.Sqlite;
-using System.Security.Cryptography;
-
 namespace GymControl.Core;
 
 /// <summary>

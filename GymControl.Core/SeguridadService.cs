@@ -229,7 +229,7 @@ public sealed class SeguridadService
     }
 
     /// <summary>
-    /// Sin pagos no se puede marcar la caja, y ha de quedar al menos otra pantalla marcada.
+    /// Sin Pagos no se puede marcar AnularPagos, y ha de quedar al menos otra pantalla marcada.
     /// </summary>
     private static Permiso ValidarPermisos(Permiso permisos)
     {

@@ -14,7 +14,7 @@ public sealed class ProductoTienda
 
 /// <summary>
 /// Una venta de mostrador: agua, ropa… que no es el plan.
-/// Es independiente de CheckIn y de Pago (que es la suscripción mensual).
+/// Es independiente de Asistencia y de Pago (que es la suscripción mensual).
 /// </summary>
 public sealed class VentaTienda
 {

@@ -29,11 +29,9 @@ public static class DatosDemo
         // Inscritos hace días, semanas y meses, para que haya de todo:
         // al día, uno o dos meses debiendo, y quien ya no paga.
 
-        var nombres = Personas;
-
-        for (int i = 0; i < nombres.Length; i++)
+        for (int i = 0; i < Personas.Length; i++)
         {
-            var (nombre, apellido) = nombres[i];
+            var (nombre, apellido) = Personas[i];
 
             // La inscripción no se reparte uniforme: la mayoría lleva más de un
             // mes. Si todos entraran apenas días atrás, los meses cerrados de la
@@ -87,7 +85,7 @@ public static class DatosDemo
                     Periodo = per,
                     Monto = conf.CuotaDe(cliente),
                     Fecha = cuando,
-                    Metodo = PagosMetodo(r),
+                    Metodo = MetodoDePagoAlAzar(r),
                     Referencia = r.Next(3) == 0 ? r.Next(1000, 9999).ToString() : null,
                 });
             }
@@ -109,8 +107,8 @@ public static class DatosDemo
             int ritmo = i % 5 == 2 ? 0 : 3 + i % 4;        // unos no vienen, el resto según su ritmo
             // Visits go from 30 days back up to this many days back, so a value of 12 leaves the
             // last 11 days empty.
-            int prehistoria = i is 5 or 11 ? 12 : 0;        // dos que dejaron de venir hace casi dos semanas
-            for (int atrasDias = 30; atrasDias >= prehistoria; atrasDias--)
+            int hastaDiasAtras = i is 5 or 11 ? 12 : 0;        // dos que dejaron de venir hace casi dos semanas
+            for (int atrasDias = 30; atrasDias >= hastaDiasAtras; atrasDias--)
             {
                 var dia = hoy.AddDays(-atrasDias);
                 if (dia < inscripcion) continue;
@@ -125,7 +123,7 @@ public static class DatosDemo
         }
     }
 
-    private static string PagosMetodo(Random r) =>
+    private static string MetodoDePagoAlAzar(Random r) =>
         ViewModels.PagosViewModel.MetodosPago[r.Next(ViewModels.PagosViewModel.MetodosPago.Length)];
 
     private static readonly (string Nombre, string Apellido)[] Personas =

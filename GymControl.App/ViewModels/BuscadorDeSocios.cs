@@ -51,12 +51,11 @@ public sealed class BuscadorDeSocios : Observable
     {
         var q = Busqueda.Trim();
         var qCed = GymStore.NormalizarCedula(q);
-        IEnumerable<FilaCliente> src = _todas;
         // With no text, blocked members sink to the bottom; otherwise ID matching only runs when
         // the normalized text is non-empty.
         IEnumerable<FilaCliente> sel = q.Length == 0
-            ? src.OrderBy(f => f.EstadoPago == EstadoPago.Inactivo ? 1 : 0).ThenBy(f => f.Nombre)
-            : src.Where(f => f.Nombre.Contains(q, StringComparison.CurrentCultureIgnoreCase)
+            ? _todas.OrderBy(f => f.EstadoPago == EstadoPago.Inactivo ? 1 : 0).ThenBy(f => f.Nombre)
+            : _todas.Where(f => f.Nombre.Contains(q, StringComparison.CurrentCultureIgnoreCase)
                           || (qCed.Length > 0 && f.Cliente.Cedula.Contains(qCed, StringComparison.OrdinalIgnoreCase)));
         // At most 200 rows are shown to keep the list light.
         Resultados = [.. sel.Take(200)];

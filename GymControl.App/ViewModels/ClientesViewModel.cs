@@ -146,9 +146,9 @@ public sealed class ClientesViewModel : PaginaVm
 
     public override void Cargar()
     {
-        var hoy = Gym.Ahora;
+        var ahora = Gym.Ahora;
         // One timestamp is shared by all rows so they are computed against the same instant.
-        _todas = [.. Gym.EstadosDeCuenta(true).Select(e => new FilaCliente(e, hoy))];
+        _todas = [.. Gym.EstadosDeCuenta(true).Select(e => new FilaCliente(e, ahora))];
         // The Id is captured before Filtrar replaces Lista. When there is no current client it is
         // null, and null > 0 is false, so nothing is reselected.
         var idSel = _cliente?.Id;

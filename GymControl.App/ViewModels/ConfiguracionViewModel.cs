@@ -215,7 +215,7 @@ public sealed class ConfiguracionViewModel : PaginaVm
         var dlg = new OpenFileDialog
         {
             Title = "Elegir el logo del gimnasio",
-            Filter = "Imágenes (*.png;*.jpg;*.jpeg;*.bmp;*.gif)|*.png;*.jpg;*.jpeg;*.bmp;*.gif",
+            Filter = Imagenes.Filtro,
         };
         if (dlg.ShowDialog() != true) return;
 

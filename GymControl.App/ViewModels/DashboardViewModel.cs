@@ -16,7 +16,7 @@ public sealed class DashboardViewModel : PaginaVm
 {
     // El resumen entero, guardado al cargar. Así, cuando el usuario cambia el
     // rango de seis a doce meses, el gráfico se redibuja sin volver a consultar.
-    ResumenGym? _r;
+    ResumenGym? _resumen;
 
     bool _doceMeses;
 
@@ -107,30 +107,30 @@ public sealed class DashboardViewModel : PaginaVm
     public Comando      Cobrar      { get; }
 
     // ── Ingresos: la tarjeta grande, con gráfico de seis meses ──────────
-    public string IngresosMes => _r == null ? "" : Config.Moneda + Numero.Monto(_r.IngresosMes);
+    public string IngresosMes => _resumen == null ? "" : Config.Moneda + Numero.Monto(_resumen.IngresosMes);
 
-    public Tendencia? TendenciaIngresos => _r == null ? null
-        : Tendencia.Entre((double)_r.IngresosMes, (double)_r.IngresosMesAnterior, "vs. el mes pasado");
+    public Tendencia? TendenciaIngresos => _resumen == null ? null
+        : Tendencia.Entre((double)_resumen.IngresosMes, (double)_resumen.IngresosMesAnterior, "vs. el mes pasado");
 
     // Solo los valores, para el minigráfico del encabezado.
-    public List<double> ChispaIngresos => _r == null ? new()
-        : _r.IngresosUltimosMeses.TakeLast(6).Select(x => (double)x.Ingreso).ToList();
+    public List<double> ChispaIngresos => _resumen == null ? new()
+        : _resumen.IngresosUltimosMeses.TakeLast(6).Select(x => (double)x.Ingreso).ToList();
 
     // ── Socios: la tarjeta mediana explica la distribución ──────────────
-    public int SociosActivos => _r?.ClientesActivos ?? 0;
+    public int SociosActivos => _resumen?.ClientesActivos ?? 0;
 
-    public string Titular => _r == null ? ""
-        : _r.ClientesActivos == 1 ? "1 socio activo" : $"{_r.ClientesActivos} socios activos";
+    public string Titular => _resumen == null ? ""
+        : _resumen.ClientesActivos == 1 ? "1 socio activo" : $"{_resumen.ClientesActivos} socios activos";
 
-    public string NotaSocios => _r == null ? ""
-        : _r.ClientesActivos == 0 ? "Empieza inscribiendo a tu primer socio"
-        : $"{_r.AlDia} al día · {_r.PorVencer} por vencer · {_r.Morosos} deben";
+    public string NotaSocios => _resumen == null ? ""
+        : _resumen.ClientesActivos == 0 ? "Empieza inscribiendo a tu primer socio"
+        : $"{_resumen.AlDia} al día · {_resumen.PorVencer} por vencer · {_resumen.Morosos} deben";
 
     // Anchos proporcionales: cada tramo ocupa lo que pesa, así la barra queda
     // honesta aunque los tamaños sean muy distintos entre gimnasios.
-    public GridLength ColAlDia    => Estrella(_r?.AlDia);
-    public GridLength ColPorVencer => Estrella(_r?.PorVencer);
-    public GridLength ColMorosos   => Estrella(_r?.Morosos);
+    public GridLength ColAlDia    => Estrella(_resumen?.AlDia);
+    public GridLength ColPorVencer => Estrella(_resumen?.PorVencer);
+    public GridLength ColMorosos   => Estrella(_resumen?.Morosos);
 
     /// <summary>
     /// A null summary or a negative count gives a width of 0 stars, so that part of the bar
@@ -138,11 +138,11 @@ public sealed class DashboardViewModel : PaginaVm
     /// </summary>
     static GridLength Estrella(int? n) => new(Math.Max(0, n ?? 0), GridUnitType.Star);
 
-    public int AlDia      => _r?.AlDia      ?? 0;
-    public int PorVencer  => _r?.PorVencer  ?? 0;
-    public int Morosos    => _r?.Morosos    ?? 0;
+    public int AlDia      => _resumen?.AlDia      ?? 0;
+    public int PorVencer  => _resumen?.PorVencer  ?? 0;
+    public int Morosos    => _resumen?.Morosos    ?? 0;
 
-    public string Deuda  => _r == null ? "" : Config.Moneda + Numero.Monto(_r.DeudaTotal) + " por cobrar";
+    public string Deuda  => _resumen == null ? "" : Config.Moneda + Numero.Monto(_resumen.DeudaTotal) + " por cobrar";
     public string NotaMorosos => Morosos switch
     {
         0 => "Nadie debe meses",
@@ -151,10 +151,10 @@ public sealed class DashboardViewModel : PaginaVm
     };
 
     // ── Entradas: un número fuerte, con su serie de los últimos días ────
-    public int EntradasHoy => _r?.EntradasHoy ?? 0;
+    public int EntradasHoy => _resumen?.EntradasHoy ?? 0;
 
     public Tendencia? TendenciaEntradas { get; private set; }
-    public string Ausentes => _r == null ? "" : $"{_r.Ausentes} sin venir hace {Config.DiasAusencia}+ días";
+    public string Ausentes => _resumen == null ? "" : $"{_resumen.Ausentes} sin venir hace {Config.DiasAusencia}+ días";
     public string NotaPorVencer => $"Tienen hasta el día {Config.DiaCorte} para pagar";
 
     // ── Los últimos 12 meses: seis o doce a la vista, con su propio conmutador.
@@ -203,10 +203,10 @@ public sealed class DashboardViewModel : PaginaVm
     void ArmarIngresos()
     {
         // Before the first load there is no summary, so the chart stays empty.
-        if (_r == null) return;
+        if (_resumen == null) return;
         // The series runs from oldest to newest, so TakeLast keeps the most recent months. If
         // fewer than 12 are loaded, the twelve-month view shows only what there is.
-        List<(Periodo Mes, decimal Ingreso)> serie = _r.IngresosUltimosMeses.TakeLast(DoceMeses ? 12 : 6).ToList();
+        List<(Periodo Mes, decimal Ingreso)> serie = _resumen.IngresosUltimosMeses.TakeLast(DoceMeses ? 12 : 6).ToList();
 
         _valoresIngresos   = serie.Select(x => (double)x.Ingreso).ToList();
         _etiquetasIngresos = serie.Select(x => x.Mes.NombreCorto).ToList();
@@ -223,7 +223,7 @@ public sealed class DashboardViewModel : PaginaVm
     {
         // El resumen del panel: los ingresos de los últimos 12 meses, los
         // contadores de socios y las entradas de los últimos 28 días.
-        _r = Gym.Resumen(12, 28);
+        _resumen = Gym.Resumen(12, 28);
         // The time is read once, so all the reminder rows use the same moment.
         DateTime ahora = Gym.Ahora;
 
@@ -231,7 +231,7 @@ public sealed class DashboardViewModel : PaginaVm
         ArmarIngresos();
 
         // Serie diaria: el número de hoy con su minigráfico y la variación.
-        List<(DateOnly Dia, int Entradas)> diario = _r.EntradasUltimosDias.TakeLast(7).ToList();
+        List<(DateOnly Dia, int Entradas)> diario = _resumen.EntradasUltimosDias.TakeLast(7).ToList();
         ChispaEntradas     = diario.Select(x => (double)x.Entradas).ToList();
         // The change needs today and the previous day; with fewer than two days in the series no
         // trend is shown.
@@ -244,7 +244,7 @@ public sealed class DashboardViewModel : PaginaVm
             // Index 0 maps to Monday: (0+1)%7 = 1 is Monday, and index 6 gives (6+1)%7 = 0,
             // Sunday, so the week runs Monday to Sunday.
             DayOfWeek dia = (DayOfWeek)(((i + 1) % 7));  // lunes primero
-            var filas = _r.EntradasUltimosDias.Where(x => x.Dia.DayOfWeek == dia).ToList();
+            var filas = _resumen.EntradasUltimosDias.Where(x => x.Dia.DayOfWeek == dia).ToList();
             return (Dia: dia, Promedio: filas.Count == 0 ? 0d : filas.Average(x => x.Entradas));
         }).ToList();
 
@@ -268,12 +268,12 @@ public sealed class DashboardViewModel : PaginaVm
         MejorDia     = mejor.Promedio > 0 ? Servicios.Es.DateTimeFormat.GetDayName(mejor.Dia) : "";
 
         // ── Socios: reparto por estado de pago sobre los activos.
-        int total = Math.Max(1, _r.ClientesActivos);
+        int total = Math.Max(1, _resumen.ClientesActivos);
         EstadoSocios = new()
         {
-            new FilaEstado("Al día",      _r.AlDia,     total, "Exito"),
-            new FilaEstado("Por vencer",  _r.PorVencer, total, "Alerta"),
-            new FilaEstado("Deben meses", _r.Morosos,   total, "Peligro"),
+            new FilaEstado("Al día",      _resumen.AlDia,     total, "Exito"),
+            new FilaEstado("Por vencer",  _resumen.PorVencer, total, "Alerta"),
+            new FilaEstado("Deben meses", _resumen.Morosos,   total, "Peligro"),
         };
 
         // ── Últimos avisos enviados, por socio y tipo ──────────────────────
@@ -291,8 +291,8 @@ public sealed class DashboardViewModel : PaginaVm
                 TipoAviso t = Gym.ProximoTipoAviso(e);
                 // If no reminder of this type was sent to this member, TryGetValue leaves the date
                 // at default, which is passed on as null.
-                avisos.TryGetValue((e.Cliente.Id, t), out DateTime a);
-                return new FilaAviso(e, t, Config, ahora, a == default ? null : a);
+                avisos.TryGetValue((e.Cliente.Id, t), out DateTime ultimoAviso);
+                return new FilaAviso(e, t, Config, ahora, ultimoAviso == default ? null : ultimoAviso);
             }).ToList();
 
         // Se avisa de todas las propiedades a la vez.

@@ -12,7 +12,7 @@ public sealed class LoginViewModel : Observable
     public LoginViewModel(Servicios s)
     {
         _s = s;
-        Entrar = new Comando(Hacer);
+        Entrar = new Comando(HacerEntrar);
     }
 
     public Comando Entrar { get; }
@@ -48,7 +48,7 @@ public sealed class LoginViewModel : Observable
     private string _usuario = "";
     private string _mensaje = "";
 
-    private void Hacer()
+    private void HacerEntrar()
     {
         var r = _s.Seguridad.Entrar(Usuario, Clave);
         // The password is cleared before the result is checked, so it never stays in memory or in

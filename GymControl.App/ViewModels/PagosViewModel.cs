@@ -216,10 +216,10 @@ public sealed class PagosViewModel : PaginaVm
     {
         if (_cliente is null) { Meses = new List<MesCasilla>(); return; }
         var c = _cliente.Cliente;
-        var paga = Gym.Store.PagosDeCliente(c.Id).ToDictionary(p => p.Periodo);
+        var pagos = Gym.Store.PagosDeCliente(c.Id).ToDictionary(p => p.Periodo);
         var vencidos = _cliente.Estado.MesesVencidos.ToHashSet();
         var desde = Periodo.De(c.CobrarDesde);
-        var aho = Periodo.De(Gym.Hoy);
+        var mesActual = Periodo.De(Gym.Hoy);
 
         // Suggestions are only filled in when nothing is ticked. Changing the year keeps the
         // user's choices.
@@ -232,7 +232,7 @@ public sealed class PagosViewModel : PaginaVm
             var p = new Periodo(Anio, mes);
             EstadoMes estado;
             string nota;
-            if (paga.TryGetValue(p, out var pago))
+            if (pagos.TryGetValue(p, out var pago))
             {
                 nota = Moneda + Numero.Monto(pago.Monto);
                 estado = EstadoMes.Pagado;
@@ -247,7 +247,7 @@ public sealed class PagosViewModel : PaginaVm
                 estado = EstadoMes.NoAplica;
                 nota = "—";
             }
-            else if (p <= aho)
+            else if (p <= mesActual)
             {
                 estado = EstadoMes.Pendiente;
                 nota = "Por pagar";

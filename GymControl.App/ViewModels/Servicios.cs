@@ -1,6 +1,5 @@
 using System.IO;
 using GymControl.Core;
-using TableroService = GymControl.Core.GymService;
 
 namespace GymControl.App.ViewModels;
 
@@ -12,7 +11,7 @@ namespace GymControl.App.ViewModels;
 public sealed class Servicios
 {
     /// <summary>El servicio del gimnasio (clientes, pagos, config, etc.).</summary>
-    public TableroService Gym { get; }
+    public GymService Gym { get; }
 
     public SeguridadService Seguridad { get; }
 
@@ -20,7 +19,7 @@ public sealed class Servicios
     /// sin él los avisos no se pueden armar.</summary>
     private readonly Func<Configuracion, IEnviadorWhatsApp> crearEnviador;
 
-    public Servicios(TableroService gym, SeguridadService seguridad, Func<Configuracion, IEnviadorWhatsApp> crearEnviador,
+    public Servicios(GymService gym, SeguridadService seguridad, Func<Configuracion, IEnviadorWhatsApp> crearEnviador,
         Func<MetodoAcceso, IIdentificadorBiometrico> biometrico)
     {
         this.crearEnviador = crearEnviador;
@@ -77,7 +76,7 @@ public abstract class PaginaVm : GymControl.App.Infra.Observable
     protected Servicios S { get; }
 
     /// <summary>El servicio del gimnasio.</summary>
-    protected TableroService Gym => S.Gym;
+    protected GymService Gym => S.Gym;
 
     /// <summary>Acceso a la configuración</summary>
     protected Configuracion Config => S.Gym.Config;

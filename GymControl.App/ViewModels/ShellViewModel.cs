@@ -151,7 +151,7 @@ public sealed class ShellViewModel : Observable
         if (Puede(Permiso.Panel))        paginas.Add(Panel);
         if (Puede(Permiso.Clientes))     paginas.Add(Clientes);
         if (Puede(Permiso.Pagos))        paginas.Add(Pagos);
-        // Memberships and classes are gated by VerClientes, and the store by VerPagos; they have
+        // Memberships and classes are gated by Clientes, and the store by Pagos; they have
         // no permissions of their own.
         if (Puede(Permiso.Clientes))     paginas.Add(Membresias);
         if (Puede(Permiso.Pagos))        paginas.Add(Tienda);

@@ -201,21 +201,21 @@ public sealed class TiendaViewModel : PaginaVm
     {
         var c = Gym.Caja(_dia);
 
-        string w(decimal m) => Moneda + Numero.Monto(m);
+        string ConMoneda(decimal m) => Moneda + Numero.Monto(m);
 
-        Mensualidades = w(c.Mensualidades);
-        PasesTexto = w(c.Pases);
-        TiendaTexto = w(c.Tienda);
-        TotalCaja = w(c.Total);
+        Mensualidades = ConMoneda(c.Mensualidades);
+        PasesTexto = ConMoneda(c.Pases);
+        TiendaTexto = ConMoneda(c.Tienda);
+        TotalCaja = ConMoneda(c.Total);
 
-        PorMetodo = c.PorMetodo.Select(m => new FilaMetodo(m.Metodo, w(m.Monto))).ToList();
+        PorMetodo = c.PorMetodo.Select(m => new FilaMetodo(m.Metodo, ConMoneda(m.Monto))).ToList();
 
         // Sales run from midnight of _dia up to midnight of the next day.
         var desde = _dia.ToDateTime(TimeOnly.MinValue);
         Ventas = Gym.Store.VentasEntre(desde, desde.AddDays(1))
             .OrderByDescending(v => v.Fecha)
             .Select(v => new FilaVenta(v, v.Fecha.ToString("hh:mm tt", Servicios.Es),
-                $"{v.Cantidad} × {v.Producto}", w(v.Total) + " · " + v.Metodo))
+                $"{v.Cantidad} × {v.Producto}", ConMoneda(v.Total) + " · " + v.Metodo))
             .ToList();
 
         // These properties have private setters that do not raise notices, so every one is

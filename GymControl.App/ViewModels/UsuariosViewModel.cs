@@ -141,7 +141,7 @@ public sealed class UsuariosViewModel : PaginaVm
     }
 
     /// <summary>
-    /// True only when every bit of p is set, so a combined flag such as VerPagos | AnularPagos
+    /// True only when every bit of p is set, so a combined flag such as Pagos | AnularPagos
     /// needs both bits.
     /// </summary>
     private bool Tiene(Permiso p) => (permisos & p) == p;
@@ -156,8 +156,8 @@ public sealed class UsuariosViewModel : PaginaVm
     public bool VePagos
     {
         get => Tiene(Permiso.Pagos);
-        // Unticking passes VerPagos | AnularPagos to Poner, so losing payments also drops
-        // cancelling; ticking adds only VerPagos and leaves any existing cancel right as it was.
+        // Unticking passes Pagos | AnularPagos to Poner, so losing payments also drops
+        // cancelling; ticking adds only Pagos and leaves any existing cancel right as it was.
         set => Poner(value ? Permiso.Pagos : Permiso.Pagos | Permiso.AnularPagos, value);
     }
 
@@ -165,7 +165,7 @@ public sealed class UsuariosViewModel : PaginaVm
     public bool VeAnular
     {
         get => Tiene(Permiso.AnularPagos);
-        // Ticking cancel also sets VerPagos, so AnularPagos is never held without VerPagos from
+        // Ticking cancel also sets Pagos, so AnularPagos is never held without Pagos from
         // this form; unticking clears only AnularPagos.
         set => Poner(value ? Permiso.Pagos | Permiso.AnularPagos : Permiso.AnularPagos, value);
     }
